@@ -198,7 +198,7 @@ namespace WikiBiff
         {
             string data = "action=login&format=xml&lgname=" + HttpUtility.UrlEncode(username) + "&lgpassword=" + HttpUtility.UrlEncode(password);
             UTF8Encoding enc = new UTF8Encoding();
-            string message = "POST " + apipath.Trim() + "api.php HTTP/1.1\r\nHost: " + server.Trim() + "\r\nConnection: close\r\nContent-Length: " + enc.GetByteCount(data).ToString() + "\r\nAccept: text/xml\r\nContent-Type: application/x-www-form-urlencoded\r\nAccept-Charset: utf-8\r\nUser-agent: WikiBiff\r\n\r\n" + data;
+            string message = "POST " + apipath.Trim() + "api.php HTTP/1.0\r\nHost: " + server.Trim() + "\r\nConnection: close\r\nContent-Length: " + enc.GetByteCount(data).ToString() + "\r\nAccept: text/xml\r\nContent-Type: application/x-www-form-urlencoded\r\nAccept-Charset: utf-8\r\nUser-agent: WikiBiff\r\n\r\n" + data;
 
             string tcpresponse, tresponse;
             string[] response, heads, headparts;
@@ -244,6 +244,7 @@ namespace WikiBiff
             try
             {
                 if (!xrd.ReadToFollowing("login")) { lastStatus = "Response from server not understood while trying to login"; xrd.Close(); return false; }
+                while (!xrd.MoveToAttribute("result") && xrd.ReadToFollowing("login")) { }
                 if (!xrd.MoveToAttribute("result")) { lastStatus = "Response from server not understood while trying to login"; xrd.Close(); return false; }
                 if (xrd.Value.Equals("NeedToken", StringComparison.InvariantCultureIgnoreCase))
                 {
@@ -251,8 +252,8 @@ namespace WikiBiff
 
                     xrd.MoveToElement();
                     if (!xrd.MoveToAttribute("token")) { lastStatus = "Response from server not understood while trying to login"; xrd.Close(); return false; }
-                    data = "action=login&format=xml&lgname=" + HttpUtility.UrlEncode(username) + "&lgpassword=" + HttpUtility.UrlEncode(password) + "&lgtoken=" + xrd.Value;
-                    message = "POST " + apipath.Trim() + "api.php HTTP/1.1\r\nHost: " + server.Trim() + "\r\nConnection: close\r\nContent-Length: " + enc.GetByteCount(data).ToString() + "\r\nAccept: text/xml\r\n";
+                    data = "action=login&format=xml&lgname=" + HttpUtility.UrlEncode(username) + "&lgpassword=" + HttpUtility.UrlEncode(password) + "&lgtoken=" + HttpUtility.UrlEncode(xrd.Value);
+                    message = "POST " + apipath.Trim() + "api.php HTTP/1.0\r\nHost: " + server.Trim() + "\r\nConnection: close\r\nContent-Length: " + enc.GetByteCount(data).ToString() + "\r\nAccept: text/xml\r\n";
                     if (cks.Length > 0)
                         message += "Cookie: " + string.Join("; ", cks) + "\r\n";
                     message += "Content-Type: application/x-www-form-urlencoded\r\nAccept-Charset: utf-8\r\nUser-agent: WikiBiff\r\n\r\n" + data;
@@ -292,6 +293,7 @@ namespace WikiBiff
                     xrd.Close();
                     xrd = XmlReader.Create(new System.IO.StringReader(response[1]));
                     if (!xrd.ReadToFollowing("login")) { lastStatus = "Response from server not understood while trying to login"; xrd.Close(); return false; }
+                    while (!xrd.MoveToAttribute("result") && xrd.ReadToFollowing("login")) { }
                     if (!xrd.MoveToAttribute("result")) { lastStatus = "Response from server not understood while trying to login"; xrd.Close(); return false; }
                 }
                 if (!xrd.Value.Equals("Success", StringComparison.InvariantCultureIgnoreCase))
@@ -474,7 +476,7 @@ namespace WikiBiff
                     return false;
             }
 
-            message = "GET " + apipath.Trim() + "api.php?action=query&meta=userinfo&uiprop=hasmsg&format=xml HTTP/1.1\r\n" + "Accept:text/xml\r\nAccept-Charset: utf-8\r\n" + "Host:" + server.Trim() + "\r\nUser-agent: WikiBiff\r\nConnection: close\r\n" + "Cookie: " + string.Join("; ", cks) + "\r\n\r\n";
+            message = "GET " + apipath.Trim() + "api.php?action=query&meta=userinfo&uiprop=hasmsg&format=xml HTTP/1.0\r\n" + "Accept:text/xml\r\nAccept-Charset: utf-8\r\n" + "Host:" + server.Trim() + "\r\nUser-agent: WikiBiff\r\nConnection: close\r\n" + "Cookie: " + string.Join("; ", cks) + "\r\n\r\n";
 
             tcpresponse = WebRequest(message);
             if (DidError(tcpresponse))
@@ -618,7 +620,7 @@ namespace WikiBiff
                 }
                 message += "&wlshow=" + string.Join("|", usr);
             }
-            message += "&wlend=" + lastTime.AddSeconds(1).ToString("s") + "Z HTTP/1.1\r\nAccept: text/xml\r\nAccept-Charset: utf-8\r\n" + "Host: " + server.Trim() + "\r\nUser-agent: WikiBiff\r\nConnection: close\r\n" + "Cookie: " + string.Join("; ", cks) + "\r\n\r\n";
+            message += "&wlend=" + lastTime.AddSeconds(1).ToString("s") + "Z HTTP/1.0\r\nAccept: text/xml\r\nAccept-Charset: utf-8\r\n" + "Host: " + server.Trim() + "\r\nUser-agent: WikiBiff\r\nConnection: close\r\n" + "Cookie: " + string.Join("; ", cks) + "\r\n\r\n";
 
             tcpresponse = WebRequest(message);
             if (DidError(tcpresponse))
