@@ -133,7 +133,6 @@ namespace WikiBiff
 
         private static void Exit(object sender, EventArgs e)
         {
-            icon.Visible = false;
             Application.Exit();
         }
     }
