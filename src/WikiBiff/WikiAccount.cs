@@ -651,7 +651,7 @@ namespace WikiBiff
             {
                 if (rdr.MoveToAttribute("code"))
                 {
-                    if (rdr.Value.Equals("wlnotloggedin"))
+                    if (rdr.Value.Equals("wlnotloggedin") || rdr.Value.Equals("notloggedin"))
                     {
                         AttemptLogin();
                         lastWlStatus = "Logged out, will check again on next attempt";

@@ -13,11 +13,16 @@ namespace WikiBiff.Tests
         // Edits a page of the set-up script's wiki with MediaWiki's own edit.php, as www-data
         private static void Edit(string user, string title, string flags)
         {
-            ProcessStartInfo psi = new ProcessStartInfo("runuser", "-u www-data -- php /usr/share/mediawiki/maintenance/edit.php --user " + user + " " + flags + " \"" + title + "\"");
+            Maintenance("edit.php --user " + user + " " + flags + " \"" + title + "\"", "Edit " + Guid.NewGuid().ToString());
+        }
+
+        private static void Maintenance(string script, string input)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo("runuser", "-u www-data -- php /usr/share/mediawiki/maintenance/" + script);
             psi.UseShellExecute = false;
             psi.RedirectStandardInput = true;
             Process p = Process.Start(psi);
-            p.StandardInput.Write("Edit " + Guid.NewGuid().ToString());
+            p.StandardInput.Write(input);
             p.StandardInput.Close();
             p.WaitForExit();
             Assert.Equal(0, p.ExitCode);
@@ -60,6 +65,12 @@ namespace WikiBiff.Tests
             Assert.Equal("Watched page", result[0].title);
             Assert.StartsWith("http://localhost/mediawiki/index.php?diff=prev&oldid=", result[0].url);
             Assert.True(result[0].timestamp >= result[1].timestamp);
+
+            // Logged out elsewhere: the check logs in again, and the next one works
+            Maintenance("invalidateUserSessions.php --user Watcher", "");
+            Assert.Null(acct.CheckWatchlist());
+            Assert.Equal("Logged out, will check again on next attempt", acct.lastWlStatus);
+            Assert.Equal(2, acct.CheckWatchlist().Length);
         }
 
         [Fact]
