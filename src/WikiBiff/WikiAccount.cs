@@ -329,7 +329,7 @@ namespace WikiBiff
 
             int statusCode;
             XmlReader xrd;
-            string tally = null;
+            string talkNamespace = null;
 
             // Grab namespaces list
             message = "GET " + apipath.Trim() + "api.php?action=query&meta=siteinfo&siprop=namespaces&format=xml HTTP/1.0\r\nHost: " + server.Trim() + "\r\nConnection: close\r\nAccept: text/xml\r\nContent-Type: application/x-www-form-urlencoded\r\nAccept-Charset: utf-8\r\nUser-agent: WikiBiff\r\n\r\n";
@@ -369,7 +369,7 @@ namespace WikiBiff
 
             try
             {
-                while (xrd.Read() && tally == null)
+                while (xrd.Read() && talkNamespace == null)
                 {
                     if (xrd.Name.Equals("ns"))
                     {
@@ -378,7 +378,7 @@ namespace WikiBiff
                             if (xrd.Value.Equals("User talk"))
                             {
                                 xrd.MoveToElement();
-                                tally = xrd.ReadString();
+                                talkNamespace = xrd.ReadString();
                             }
                         }
                     }
@@ -391,8 +391,8 @@ namespace WikiBiff
                 return false;
             }
 
-            tally = tally.Replace(' ', '_');
-            talkPageUrl = apipath + "index.php?title=" + HttpUtility.UrlEncode(tally + ":" + username);
+            talkNamespace = talkNamespace.Replace(' ', '_');
+            talkPageUrl = apipath + "index.php?title=" + HttpUtility.UrlEncode(talkNamespace + ":" + username);
 
             return true;
         }
