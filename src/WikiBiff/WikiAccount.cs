@@ -544,8 +544,8 @@ namespace WikiBiff
         public WatchlistResult[] CheckWatchlist()
         {
             string message, tcpresponse;
-            string taggy, title, url;
-            string[] usr, tmp;
+            string user, title, revid;
+            string[] show, response;
 
             XmlReader rdr;
 
@@ -587,38 +587,38 @@ namespace WikiBiff
             message = "GET " + apipath.Trim() + "api.php?action=query&list=watchlist&format=xml&wlallrev&wlprop=user|ids|title|timestamp&wllimit=500";
             if (minor || nominor || bot || nobot || anon || noanon)
             {
-                usr = new string[0];
+                show = new string[0];
                 if (minor)
                 {
-                    Array.Resize<string>(ref usr, usr.Length + 1);
-                    usr[usr.Length - 1] = "minor";
+                    Array.Resize<string>(ref show, show.Length + 1);
+                    show[show.Length - 1] = "minor";
                 }
                 else if (nominor)
                 {
-                    Array.Resize<string>(ref usr, usr.Length + 1);
-                    usr[usr.Length - 1] = "!minor";
+                    Array.Resize<string>(ref show, show.Length + 1);
+                    show[show.Length - 1] = "!minor";
                 }
                 if (bot)
                 {
-                    Array.Resize<string>(ref usr, usr.Length + 1);
-                    usr[usr.Length - 1] = "bot";
+                    Array.Resize<string>(ref show, show.Length + 1);
+                    show[show.Length - 1] = "bot";
                 }
                 else if (nobot)
                 {
-                    Array.Resize<string>(ref usr, usr.Length + 1);
-                    usr[usr.Length - 1] = "!bot";
+                    Array.Resize<string>(ref show, show.Length + 1);
+                    show[show.Length - 1] = "!bot";
                 }
                 if (anon)
                 {
-                    Array.Resize<string>(ref usr, usr.Length + 1);
-                    usr[usr.Length - 1] = "anon";
+                    Array.Resize<string>(ref show, show.Length + 1);
+                    show[show.Length - 1] = "anon";
                 }
                 else if (noanon)
                 {
-                    Array.Resize<string>(ref usr, usr.Length + 1);
-                    usr[usr.Length - 1] = "!anon";
+                    Array.Resize<string>(ref show, show.Length + 1);
+                    show[show.Length - 1] = "!anon";
                 }
-                message += "&wlshow=" + string.Join("|", usr);
+                message += "&wlshow=" + string.Join("|", show);
             }
             message += "&wlend=" + lastTime.AddSeconds(1).ToString("s") + "Z HTTP/1.0\r\nAccept: text/xml\r\nAccept-Charset: utf-8\r\n" + "Host: " + server.Trim() + "\r\nUser-agent: WikiBiff\r\nConnection: close\r\n" + "Cookie: " + string.Join("; ", cks) + "\r\n\r\n";
 
@@ -628,8 +628,8 @@ namespace WikiBiff
                 lastWlStatus = "Could not connect to server '" + server + "' to check watchlist status";
                 return null;
             }
-            tmp = tcpresponse.Split(new string[] { "\r\n\r\n" }, StringSplitOptions.None);
-            if (tmp.Length < 2)
+            response = tcpresponse.Split(new string[] { "\r\n\r\n" }, StringSplitOptions.None);
+            if (response.Length < 2)
             {
                 lastWlStatus = "Response from server not understood while checking watchlist status";
                 return null;
@@ -637,7 +637,7 @@ namespace WikiBiff
 
             try
             {
-                rdr = XmlReader.Create(new System.IO.StringReader(tmp[1]));
+                rdr = XmlReader.Create(new System.IO.StringReader(response[1]));
             }
             catch
             {
@@ -669,7 +669,7 @@ namespace WikiBiff
                 return null;
             }
             rdr.Close();
-            rdr = XmlReader.Create(new System.IO.StringReader(tmp[1]));
+            rdr = XmlReader.Create(new System.IO.StringReader(response[1]));
 
             if (!rdr.ReadToFollowing("item"))
             {
@@ -682,22 +682,22 @@ namespace WikiBiff
             do
             {
                 rdr.MoveToAttribute("revid");
-                url = rdr.Value;
+                revid = rdr.Value;
                 rdr.MoveToElement();
                 rdr.MoveToAttribute("title");
                 title = rdr.Value;
                 rdr.MoveToElement();
                 rdr.MoveToAttribute("user");
-                taggy = rdr.Value;
+                user = rdr.Value;
                 rdr.MoveToElement();
                 rdr.MoveToAttribute("timestamp");
                 timestamp = DateTime.Parse(rdr.Value);
 
-                if (!taggy.Equals(username.Substring(0, 1).ToUpper() + username.Substring(1)))
+                if (!user.Equals(username.Substring(0, 1).ToUpper() + username.Substring(1)))
                 {
                     Array.Resize<WatchlistResult>(ref result, result.Length + 1);
                     result[result.Length - 1].title = title;
-                    result[result.Length - 1].url = "http://" + server + apipath + "index.php?diff=prev&oldid=" + url;
+                    result[result.Length - 1].url = "http://" + server + apipath + "index.php?diff=prev&oldid=" + revid;
                     result[result.Length - 1].timestamp = timestamp.ToUniversalTime();
                 }
             } while (rdr.ReadToFollowing("item"));
