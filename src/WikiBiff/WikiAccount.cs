@@ -200,7 +200,7 @@ namespace WikiBiff
             UTF8Encoding enc = new UTF8Encoding();
             string message = "POST " + apipath.Trim() + "api.php HTTP/1.0\r\nHost: " + server.Trim() + "\r\nConnection: close\r\nContent-Length: " + enc.GetByteCount(data).ToString() + "\r\nAccept: text/xml\r\nContent-Type: application/x-www-form-urlencoded\r\nAccept-Charset: utf-8\r\nUser-agent: WikiBiff\r\n\r\n" + data;
 
-            string tcpresponse, tresponse;
+            string tcpresponse;
             string[] response, heads, headparts;
             int statusCode;
             XmlReader xrd;
@@ -532,11 +532,11 @@ namespace WikiBiff
 
         public void ClearNewMessages()
         {
-            string message, response;
+            string message;
 
             message = "GET " + talkPageUrl + " HTTP/1.1\r\nAccept: text/xml\r\nAccept-Charset: utf-8\r\n" + "Host: " + server.Trim() + "\r\nUser-agent: WikiBiff\r\nConnection: close\r\n" + "Cookie: " + string.Join("; ", cks) + "\r\n\r\n";
 
-            response = WebRequest(message);
+            WebRequest(message);
             lastStatus = "No new messages";
 
         }
